@@ -91,10 +91,10 @@ internal static class Program
     /// <summary>The id given on the command line, else the store id built in, else the one in Chrome's profiles.</summary>
     private static (string id, IdSource source) FindExtensionId(string[] args)
     {
-        var manual = args.FirstOrDefault(a => a.StartsWith(ExtensionIdArg, StringComparison.OrdinalIgnoreCase));
-        if (!string.IsNullOrWhiteSpace(manual?.Substring(ExtensionIdArg.Length)))
+        var manual = args.FirstOrDefault(a => a.StartsWith(ExtensionIdArg, StringComparison.OrdinalIgnoreCase))?.Substring(ExtensionIdArg.Length).Trim();
+        if (!string.IsNullOrEmpty(manual))
         {
-            return (manual.Substring(ExtensionIdArg.Length).Trim(), IdSource.Manual);
+            return (manual, IdSource.Manual);
         }
 
         var store = typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
