@@ -256,7 +256,7 @@ internal static class Program
             ExtWindowId = null, // filled from the match below
             Hwnd = window.Hwnd,
             Title = window.Title,
-            Box = new Bounds { Left = window.Left, Top = window.Top, Width = window.Width, Height = window.Height },
+            Bounds = new Bounds { Left = window.Left, Top = window.Top, Width = window.Width, Height = window.Height },
             State = window.State,
             Monitor = window.Monitor,
             DesktopId = window.DesktopId,
@@ -295,10 +295,9 @@ internal static class Program
             }
         }
 
-        // applied becomes "placed" and missing becomes "failed" (unmatched windows plus bounds
-        // failures). desktopsMoved counts real moves, and degraded ("boundsOnly") counts windows
-        // whose bounds were set but whose desktop was not confirmed.
-        int applied = 0, missing = 0, desktopsMoved = 0, degraded = 0;
+        // failed counts unmatched windows plus bounds failures. movedDesktop counts real moves, and
+        // boundsOnly counts windows whose bounds were set but whose desktop was not confirmed.
+        int placed = 0, failed = 0, movedDesktop = 0, boundsOnly = 0;
         var notes = new List<string>();
 
         // Make sure enough desktops exist before matching, so a group that lived
@@ -338,7 +337,7 @@ internal static class Program
             var placement = placements[index];
             if (!matches.TryGetValue(index, out var window) || window == null)
             {
-                missing++;
+                failed++;
                 notes.Add("window not found: " + Truncate(placement.ActiveTabTitle));
                 continue;
             }
@@ -352,11 +351,11 @@ internal static class Program
                 var current = VirtualDesktops.WindowDesktopId(hwnd);
                 // The current id string is compared with the target in braced "B" form, ignoring
                 // case; a window already on the target counts as moved, so it is not counted as
-                // degraded.
+                // boundsOnly.
                 if (!string.Equals(current, target.ToString("B"), System.StringComparison.OrdinalIgnoreCase))
                 {
                     moved = VirtualDesktops.MoveWindowToDesktop(hwnd, target);
-                    if (moved) desktopsMoved++;
+                    if (moved) movedDesktop++;
                 }
                 else
                 {
@@ -368,14 +367,14 @@ internal static class Program
             bool boundsOk = ApplyBounds(hwnd, placement.Bounds, placement.State);
             if (boundsOk)
             {
-                applied++;
+                placed++;
                 // For example, a window whose bounds are set after MoveWindowToDesktop returned
                 // false counts toward both placed and boundsOnly.
-                if (!moved) degraded++;
+                if (!moved) boundsOnly++;
             }
             else
             {
-                missing++;
+                failed++;
                 notes.Add("could not set bounds: " + Truncate(placement.ActiveTabTitle));
             }
         }
@@ -384,10 +383,10 @@ internal static class Program
         return JsonSerializer.Serialize(new
         {
             type = "restoreResult",
-            placed = applied,
-            failed = missing,
-            movedDesktop = desktopsMoved,
-            boundsOnly = degraded,
+            placed,
+            failed,
+            movedDesktop,
+            boundsOnly,
             vdSupport = VirtualDesktops.VdSupport,
             errors = notes.Take(20).ToList(),
         }, JsonOut);

@@ -28,7 +28,7 @@ internal sealed class WindowMapItem
     [JsonPropertyName("hwnd")] public long Hwnd { get; set; }
     [JsonPropertyName("title")] public string? Title { get; set; }
     /// <summary>Logical (DPI-scaled) coordinates, same space as extension windows.</summary>
-    [JsonPropertyName("bounds")] public Bounds? Box { get; set; }
+    [JsonPropertyName("bounds")] public Bounds? Bounds { get; set; }
     /// <summary>"normal" | "minimized" | "maximized".</summary>
     [JsonPropertyName("state")] public string? State { get; set; }
     /// <summary>Device name from the system monitor query, e.g. "\\.\DISPLAY2".</summary>
