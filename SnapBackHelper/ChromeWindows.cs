@@ -137,7 +137,7 @@ internal static class ChromeWindows
             Hwnd = hwnd.ToInt64(),
             RawTitle = rawTitle,
             Title = CleanTitle(rawTitle),
-            Dpi = (int)Math.Round(scale * 96.0),
+            Dpi = (int)rawDpi,
         };
 
         w.PhysLeft = rect.Left;
