@@ -17,8 +17,8 @@ namespace SnapBack.Setup;
 internal static class Program
 {
     private const string ExtensionIdArg = "/extension-id:";
-    private const string NativeMessagingKey = HostConstants.NativeMessagingKeyRoot + @"\" + HostConstants.HostName;
-    private const string UninstallKey = HostConstants.UninstallKeyRoot + @"\" + HostConstants.UninstallKeyName;
+    internal const string NativeMessagingKey = HostConstants.NativeMessagingKeyRoot + @"\" + HostConstants.HostName;
+    internal const string UninstallKey = HostConstants.UninstallKeyRoot + @"\" + HostConstants.UninstallKeyName;
 
     [STAThread]
     internal static int Main(string[] args)

@@ -15,8 +15,8 @@ namespace SnapBack.Setup.Tests;
 /// </summary>
 public sealed class SetupTests
 {
-    private const string HostKey = HostConstants.NativeMessagingKeyRoot + @"\" + HostConstants.HostName;
-    private const string UninstallKey = HostConstants.UninstallKeyRoot + @"\" + HostConstants.UninstallKeyName;
+    private const string HostKey = Program.NativeMessagingKey;
+    private const string UninstallKey = Program.UninstallKey;
     private static readonly string UserData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Google", "Chrome", "User Data");
     private readonly SetupPaths _paths = SetupPaths.ForCurrentUser();
 
